@@ -7,7 +7,6 @@
  * the prefix table is recomputed from HttpContext on each call, so results follow whichever
  * request is current.
  */
-using RenraTia.Domain.Shared;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
 using Volo.Abp.DependencyInjection;
