@@ -35,9 +35,12 @@ public sealed class ExampleHost(params (string Key, string Value)[] settings) : 
         }
     }
 
-    public async Task<HttpResponseMessage> SendAsync(string url, params (string Name, string Value)[] headers)
+    public Task<HttpResponseMessage> SendAsync(string url, params (string Name, string Value)[] headers) =>
+        SendAsync(HttpMethod.Get, url, headers);
+
+    public async Task<HttpResponseMessage> SendAsync(HttpMethod method, string url, params (string Name, string Value)[] headers)
     {
-        var request = new HttpRequestMessage(url.StartsWith("POST ") ? HttpMethod.Post : HttpMethod.Get, url.Replace("POST ", ""));
+        var request = new HttpRequestMessage(method, url);
         foreach (var (name, value) in headers)
         {
             request.Headers.Add(name, value);
@@ -48,7 +51,7 @@ public sealed class ExampleHost(params (string Key, string Value)[] settings) : 
 
     public static (string, string)[] SignedIn(Guid user, string? roles = null, Guid? tenant = null, string? tenantName = null) =>
     [
-        ("X-User-Id", user.ToString()), ("X-User-Name", "user-" + user.ToString("N")[..6]), ("X-User-Roles", roles ?? ""),
+        ("X-User-Id", user.ToString()), ("X-User-Name", "tester"), ("X-User-Roles", roles ?? ""),
         ("X-Tenant-Id", tenant?.ToString() ?? ""), ("X-Tenant-Name", tenantName ?? "")
     ];
 }

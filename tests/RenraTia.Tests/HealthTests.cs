@@ -39,5 +39,7 @@ public class HealthTests
             Assert.Equal("unhealthy", body.GetProperty("status").GetString());
             Assert.Contains("ExampleDbContext", body.GetProperty("detail").GetString());
         }
+
+        File.Delete(file);
     }
 }

@@ -9,12 +9,15 @@ namespace RenraTia.Tests;
 
 public class MaintenanceModeTests
 {
+    private static Task SetStateAsync(ExampleHost host, string state) =>
+        host.Services.GetRequiredService<IDistributedCache>().SetStringAsync("RenraTia:Maintenance:State", state,
+            new DistributedCacheEntryOptions { AbsoluteExpirationRelativeToNow = TimeSpan.FromMinutes(5) });
+
     private static async Task<ExampleHost> StartWithStateAsync(string state)
     {
         // An instance name of its own keeps this state away from every other host's requests.
         var host = new ExampleHost(("Redis:InstanceName", $"maint-{Guid.NewGuid():N}:"));
-        await host.Services.GetRequiredService<IDistributedCache>().SetStringAsync("RenraTia:Maintenance:State", state,
-            new DistributedCacheEntryOptions { AbsoluteExpirationRelativeToNow = TimeSpan.FromMinutes(5) });
+        await SetStateAsync(host, state);
         return host;
     }
 
@@ -51,7 +54,7 @@ public class MaintenanceModeTests
         Assert.Equal(200, (int)(await host.SendAsync("/brand", [ExampleHost.Outside, .. ExampleHost.SignedIn(Guid.NewGuid(), "admin")])).StatusCode);
         Assert.Equal(503, (int)(await host.SendAsync("/brand", [ExampleHost.Outside, .. ExampleHost.SignedIn(Guid.NewGuid(), "teacher")])).StatusCode);
 
-        await host.Services.GetRequiredService<IDistributedCache>().SetStringAsync("RenraTia:Maintenance:State", "{\"Enabled\":tru");
+        await SetStateAsync(host, "{\"Enabled\":tru");
         Assert.Equal(200, (int)(await host.SendAsync("/brand", ExampleHost.Outside)).StatusCode);
     }
 }

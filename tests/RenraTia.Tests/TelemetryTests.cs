@@ -15,20 +15,26 @@ public class TelemetryTests
 
     private RenraTiaActivityRingBuffer Buffer => host.Services.GetRequiredService<RenraTiaActivityRingBuffer>();
 
+    private async Task<RenraTiaActivityRingBuffer.SpanSummary?> ServerSpanAsync(HttpResponseMessage response)
+    {
+        // The server span ends just after the response has gone out.
+        var traceId = response.Headers.GetValues("X-Trace-Id").Single();
+        RenraTiaActivityRingBuffer.SpanSummary? span = null;
+        for (var i = 0; i < 50 && span is null; i++, await Task.Delay(20))
+        {
+            span = Buffer.Snapshot(0).LastOrDefault(s => s.TraceId == traceId && s.Kind == "Server");
+        }
+
+        return span;
+    }
+
     [Fact]
     public async Task Signed_in_request_leaves_its_tagged_server_span_in_the_ring_buffer()
     {
         var user = Guid.NewGuid();
         var tenant = Guid.NewGuid();
         var response = await host.SendAsync("/brand", ExampleHost.SignedIn(user, tenant: tenant, tenantName: "north"));
-        var traceId = response.Headers.GetValues("X-Trace-Id").Single();
-
-        // The server span ends just after the response has gone out.
-        RenraTiaActivityRingBuffer.SpanSummary? span = null;
-        for (var i = 0; i < 50 && span is null; i++, await Task.Delay(20))
-        {
-            span = Buffer.Snapshot(0).LastOrDefault(s => s.TraceId == traceId && s.Kind == "Server");
-        }
+        var span = await ServerSpanAsync(response);
 
         Assert.NotNull(span);
         Assert.Equal(tenant.ToString(), span.Tags["renratia.tenant_id"]);
@@ -74,16 +80,15 @@ public class TelemetryTests
     public async Task Self_check_serves_only_loopback_or_admin_callers_and_clears_the_buffer()
     {
         Assert.Equal(403, (int)(await host.SendAsync("/telemetry/recent", ExampleHost.Outside)).StatusCode);
-        Assert.Equal(403, (int)(await host.SendAsync("POST /telemetry/recent/clear", ExampleHost.Outside)).StatusCode);
+        Assert.Equal(403, (int)(await host.SendAsync(HttpMethod.Post, "/telemetry/recent/clear", ExampleHost.Outside)).StatusCode);
 
-        var traceId = (await host.SendAsync("/brand")).Headers.GetValues("X-Trace-Id").Single();
-        await Task.Delay(100);
+        var traceId = (await ServerSpanAsync(await host.SendAsync("/brand")))!.TraceId;
         var admin = ExampleHost.SignedIn(Guid.NewGuid(), "admin");
         var recent = JsonDocument.Parse(await (await host.SendAsync("/telemetry/recent?take=500", [ExampleHost.Outside, .. admin])).Content.ReadAsStringAsync()).RootElement;
         Assert.Contains(recent.GetProperty("spans").EnumerateArray(), span => span.GetProperty("traceId").GetString() == traceId);
         Assert.Equal(recent.GetProperty("spans").GetArrayLength(), recent.GetProperty("count").GetInt32());
 
-        Assert.Equal(200, (int)(await host.SendAsync("POST /telemetry/recent/clear", [ExampleHost.Outside, .. admin])).StatusCode);
+        Assert.Equal(200, (int)(await host.SendAsync(HttpMethod.Post, "/telemetry/recent/clear", [ExampleHost.Outside, .. admin])).StatusCode);
         Assert.Empty(Buffer.Snapshot(0));
     }
 }
