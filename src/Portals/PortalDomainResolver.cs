@@ -3,7 +3,7 @@
  * prefixes are read once from configuration at construction, and any missing or blank entry is
  * taken from a built-in default table. BaseDomain strips the first host label only when it matches
  * one of those prefixes. GetHost prepends the requested prefix, GetUrl adds the request scheme and
- * a normalized path, and IsCurrent compares GetHost with the live request host. Everything except
+ * port and a normalized path, and IsCurrent compares GetHost with the live request host. Everything except
  * the prefix table is recomputed from HttpContext on each call, so results follow whichever
  * request is current.
  */
@@ -98,7 +98,10 @@ public class PortalDomainResolver(
         var normalizedPath = string.IsNullOrWhiteSpace(path) ? "/" :
             path.StartsWith('/') ? path : $"/{path}";
 
-        return $"{Scheme}://{GetHost(kind)}{normalizedPath}";
+        // The request's own port is kept, so links built on a non-default port stay on it.
+        var port = httpContextAccessor.HttpContext?.Request?.Host.Port is { } p ? $":{p}" : string.Empty;
+
+        return $"{Scheme}://{GetHost(kind)}{port}{normalizedPath}";
     }
 
     public bool IsCurrent(PortalKind kind)

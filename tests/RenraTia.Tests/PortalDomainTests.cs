@@ -49,5 +49,9 @@ public class PortalDomainTests
         Assert.Equal("https://teacher.a.b/courses", resolver.GetUrl(PortalKind.Teacher, "courses"));
         Assert.Equal("https://ops.a.b/x?y=1", resolver.GetUrl(PortalKind.Ops, "/x?y=1"));
         Assert.True(resolver.IsCurrent(PortalKind.Student));
+
+        var onPort = Resolver("ops.a.b:5080");
+        Assert.Equal("https://teacher.a.b:5080/courses", onPort.GetUrl(PortalKind.Teacher, "courses"));
+        Assert.True(onPort.IsCurrent(PortalKind.Ops));
     }
 }
