@@ -115,9 +115,9 @@ public class RedisTenantBrandResolver : ITenantBrandResolver
                 RedisValue[] redisValues = readTask.Result;
                 // A missing key yields a RedisValue with no value, which is mapped to null before
                 // PickDisplay receives the pair.
-                string? sdrBrand = redisValues.Length > 0 && redisValues[0].HasValue ? redisValues[0].ToString() : null;//租户品牌名
+                string? displayBrand = redisValues.Length > 0 && redisValues[0].HasValue ? redisValues[0].ToString() : null;//品牌显示名
                 string? tenantBrand = redisValues.Length > 1 && redisValues[1].HasValue ? redisValues[1].ToString() : null;
-                return TenantBrandCacheKey.PickDisplay(sdrBrand, tenantBrand);
+                return TenantBrandCacheKey.PickDisplay(displayBrand, tenantBrand);
             }
             // Reached on timeout: the read keeps running in the background, and Observe makes sure
             // any later failure is observed.
