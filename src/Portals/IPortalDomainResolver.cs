@@ -5,8 +5,8 @@ namespace RenraTia.Portals;
 /// <summary>
 /// 门户域名解析器：基于 HttpContext.Request.Host，产出"当前请求所属的门户 + 任意门户的绝对 URL"。
 ///
-/// 由配置 DomainConfig:InvocationScriptHost 拆出 BaseDomain。
-/// 各门户前缀由 <c>PortalTenantTemplates.PortalSubdomainPrefixMap</c> 配置（默认 ops/teacher/student/官网/auth），
+/// 由当前请求 Host 拆出 BaseDomain。
+/// 各门户前缀由 <c>RenraTia:Portal:Subdomains</c> 配置（默认 ops/teacher/student/www/auth），
 /// 换域名只改 appsettings，不改代码。
 ///
 /// 用途：
