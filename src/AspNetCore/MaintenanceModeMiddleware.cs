@@ -173,7 +173,7 @@ public class MaintenanceModeMiddleware
         // contains application/json anywhere. For example, "text/html, application/json" still
         // gets JSON.
         var wantsJson = context.Request.Path.StartsWithSegments("/api", StringComparison.OrdinalIgnoreCase)
-            || (context.Request.Headers.Accept.ToString()?.Contains("application/json", StringComparison.OrdinalIgnoreCase) ?? false);
+            || context.Request.Headers.Accept.ToString().Contains("application/json", StringComparison.OrdinalIgnoreCase);
 
         if (wantsJson)
         {

@@ -176,10 +176,9 @@ public class RedisSessionActivityHeartbeat : IActivityHeartbeat
                 SessionActivityKeys.BuildLastActivityKey(portal, userKey),
                 value, SessionActivityKeys.LastActivityTtl);
             batch.Execute();
-            Task[] writes = [activityWrite, lastWrite];
 
             // 最多等待 300ms：超时仍未写完则不再等待，交给后台观察结果，不阻塞响应。
-            var write = Task.WhenAll(writes);
+            var write = Task.WhenAll(activityWrite, lastWrite);
             // Waits for both writes or 300 ms, whichever finishes first. If the delay wins, the
             // writes keep running and ObserveFailure attaches a logging continuation, so a slow
             // Redis doesn't hold up the response.
@@ -225,9 +224,8 @@ public class RedisSessionActivityHeartbeat : IActivityHeartbeat
             return _multiplexer;
         }
 
-        // GetService returns null for an unregistered type, and the as cast passes that null
-        // through.
-        _multiplexer = _services.GetService(typeof(IConnectionMultiplexer)) as IConnectionMultiplexer;
+        // GetService returns null for an unregistered type.
+        _multiplexer = _services.GetService<IConnectionMultiplexer>();
         _multiplexerResolved = true;
 
         if (_multiplexer == null)

@@ -152,7 +152,7 @@ public class RedisTenantBrandResolver : ITenantBrandResolver
         _multiplexerResolved = true;
         try
         {
-            _multiplexer = _services.GetService(typeof(IConnectionMultiplexer)) as IConnectionMultiplexer;
+            _multiplexer = _services.GetService<IConnectionMultiplexer>();
         }
         catch (Exception ex)
         {

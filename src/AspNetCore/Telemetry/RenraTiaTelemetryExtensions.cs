@@ -63,7 +63,7 @@ public static class RenraTiaTelemetryExtensions
         }
 
         // A blank name falls back to the entry assembly name.
-        serviceName = string.IsNullOrWhiteSpace(serviceName) ? ResolveDefaultServiceName() : serviceName!;
+        serviceName = string.IsNullOrWhiteSpace(serviceName) ? ResolveDefaultServiceName() : serviceName;
 
         // Normalize has already turned a negative size into 0, so RingBufferSize=-1 registers no
         // buffer.
@@ -320,7 +320,7 @@ public static class RenraTiaTelemetryExtensions
         var entryName = Assembly.GetEntryAssembly()?.GetName().Name;
         if (!string.IsNullOrWhiteSpace(entryName))
         {
-            return entryName!;
+            return entryName;
         }
 
         // A null or blank entry assembly name yields "Unknown", which makes the service name
