@@ -226,7 +226,7 @@ public static class RenraTiaTelemetryExtensions
                 return Results.StatusCode(403);
             }
 
-            var snapshot = buffer.Snapshot(Math.Clamp(take ?? 50, 1, 500));
+            var snapshot = buffer.Snapshot(Math.Clamp(take ?? 50, 1, RenraTiaActivityRingBuffer.Capacity));
             // traceIds counts distinct TraceId values among the returned spans, so 50 spans from 3
             // traces report 3. JsonOptions gives the response camelCase names.
             return Results.Json(new

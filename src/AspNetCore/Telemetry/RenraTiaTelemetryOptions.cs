@@ -27,7 +27,7 @@ public class RenraTiaTelemetryOptions
     public bool IncludeSql { get; set; } = true;
 
     /// <summary>最近 N 个 span 缓存（供 <c>/telemetry/recent</c> 自检端点读取）。0=关闭。</summary>
-    public int RingBufferSize { get; set; } = 500;
+    public int RingBufferSize { get; set; } = RenraTiaActivityRingBuffer.Capacity;
 
     /// <summary>把 span 与 metric 直接打到 Console。</summary>
     public bool ConsoleExporter { get; set; }
