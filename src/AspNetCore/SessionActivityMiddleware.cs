@@ -37,12 +37,12 @@ public class SessionActivityMiddleware
     {
         try
         {
-            var user = currentUser.Id;
+            var userId = currentUser.Id;
             // Id is null for anonymous requests, so those never write a heartbeat.
-            if (user is not null)
+            if (userId is not null)
             {
-                var entry = SessionPortals.ResolveFromHost(context.Request.Host.Host);
-                await heartbeat.TouchAsync(entry, user.Value.ToString(), DateTime.UtcNow);
+                var portal = SessionPortals.ResolveFromHost(context.Request.Host.Host);
+                await heartbeat.TouchAsync(portal, userId.Value.ToString(), DateTime.UtcNow);
             }
         }
         catch (Exception) { /* 见类注释：活动记账失败降级为 no-op，不影响业务请求 */ }
